@@ -31,9 +31,10 @@ sealed class Dog : IDisposable {
     }
     // Bodies are read as Latin-1 so that lengths and ranges count bytes.
     public (int Status, string Head, string Body) Send(string method, string path, string headers = "", string body = "") {
-        using TcpClient client = new("127.0.0.1", new Uri(Url).Port);
+        int port = new Uri(Url).Port;
+        using TcpClient client = new("127.0.0.1", port);
         NetworkStream stream = client.GetStream();
-        string host = headers.Contains("Host:") ? "" : "Host: 127.0.0.1:" + new Uri(Url).Port + "\r\n";
+        string host = headers.Contains("Host:") ? "" : "Host: 127.0.0.1:" + port + "\r\n";
         string length = method == "POST" ? "Content-Length: " + Encoding.UTF8.GetByteCount(body) + "\r\n" : "";
         stream.Write(Encoding.UTF8.GetBytes(method + " " + path + " HTTP/1.1\r\n" + host + headers + length + "\r\n" + body));
         MemoryStream reply = new(); stream.CopyTo(reply);
