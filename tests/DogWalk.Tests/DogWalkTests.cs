@@ -9,7 +9,7 @@ namespace DogWalk.Tests;
 // The built DogWalk.exe under mono with --test-server, reached over raw HTTP so that odd requests
 // (a wrong Host, an escaped "..") reach the server exactly as written.
 sealed class Dog : IDisposable {
-    public static readonly string Exe = Path.Combine(FindRoot(AppContext.BaseDirectory), "src", "bin", "Release", "net48", "DogWalk.exe");
+    public static readonly string Root = FindRoot(AppContext.BaseDirectory), Exe = Path.Combine(Root, "src", "bin", "Release", "net48", "DogWalk.exe");
     public readonly string Dir = Directory.CreateTempSubdirectory("dogwalk-").FullName;
     public readonly string Url, Token, Auth;
     public string Walk => Path.Combine(Dir, "saves", "walk.json");
@@ -108,9 +108,9 @@ public class DogWalkTests {
     public void PageShowsTheSavedBestScore() {
         using Dog dog = new();
         dog.Post("{\"version\":1,\"achievements\":[],\"bestScore\":42}");
-        ProcessStartInfo info = new("chromium") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync",
-            "--user-data-dir=" + Path.Combine(dog.Dir, "profile"), "--virtual-time-budget=5000", "--dump-dom", dog.Url }) info.ArgumentList.Add(arg);
+        // The Edge stand-in adds the flags that chromium needs on this machine.
+        ProcessStartInfo info = new(Path.Combine(Dog.Root, "stubs", "msedge")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { "--headless", "--disable-gpu", "--no-first-run", "--user-data-dir=" + Path.Combine(dog.Dir, "profile"), "--virtual-time-budget=5000", "--dump-dom", dog.Url }) info.ArgumentList.Add(arg);
         using Process chromium = Process.Start(info)!;
         chromium.ErrorDataReceived += delegate { }; chromium.BeginErrorReadLine();
         Assert.Contains("<b id=\"best\">42</b>", chromium.StandardOutput.ReadToEnd());
