@@ -148,8 +148,8 @@ sealed class DogServer : IDisposable {
             status = 206; extra = "Content-Range: bytes " + start + "-" + end + "/" + data.Length + "\r\n";
         } catch { status = 416; extra = "Content-Range: bytes */" + data.Length + "\r\n"; start = 0; end = -1; }
         long length = Math.Max(0, end - start + 1);
-        byte[] head1 = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + (status == 206 ? "Partial Content" : status == 200 ? "OK" : "Error") + "\r\nContent-Type: " + mime + "\r\nContent-Length: " + length + "\r\nAccept-Ranges: bytes\r\nCache-Control: no-cache\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n" + extra + "\r\n");
-        stream.Write(head1, 0, head1.Length); if (!head && length > 0) stream.Write(data, (int)start, (int)length); stream.Flush();
+        byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + " " + (status == 206 ? "Partial Content" : status == 200 ? "OK" : "Error") + "\r\nContent-Type: " + mime + "\r\nContent-Length: " + length + "\r\nAccept-Ranges: bytes\r\nCache-Control: no-cache\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n" + extra + "\r\n");
+        stream.Write(header, 0, header.Length); if (!head && length > 0) stream.Write(data, (int)start, (int)length); stream.Flush();
     }
     public void Dispose() { running = false; listener.Stop(); }
 }
