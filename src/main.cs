@@ -41,7 +41,7 @@ sealed class DogServer : IDisposable {
         // depend on.
         listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        Task.Run(new Action(Listen));
+        Task.Run(Listen);
     }
     void Listen() {
         // Stopping the listener makes AcceptTcpClient throw; with running already false the loop
