@@ -103,8 +103,7 @@ sealed class DogServer : IDisposable {
                 string[] request = lines[0].Split(' '); if (request.Length < 2) return;
                 Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 1; i < lines.Length; i++) { int split = lines[i].IndexOf(':'); if (split > 0) headers[lines[i].Substring(0, split)] = lines[i].Substring(split + 1).Trim(); }
-                string origin = "127.0.0.1:" + Port;
-                if (!headers.ContainsKey("Host") || headers["Host"] != origin) { Reply(stream, 403, new byte[0], "text/plain", null, false); return; }
+                if (!headers.ContainsKey("Host") || headers["Host"] != "127.0.0.1:" + Port) { Reply(stream, 403, new byte[0], "text/plain", null, false); return; }
                 string requestPath = Uri.UnescapeDataString(request[1].Split('?')[0]).TrimStart('/'); if (requestPath.Length == 0) requestPath = "index.html";
                 // Paths are checked after unescaping, so encoded ".." or backslashes are caught
                 // too; only names present in the bundled archive can be served anyway.
